@@ -1,0 +1,652 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using ScottPlot;
+using ScottPlot.WPF;
+using BaselineSolver.Enums;
+using BaselineSolver.Models;
+using BaselineSolver.Commands;
+using System.IO.Compression;
+
+namespace BaselineSolver.Models
+{
+    /// <summary>
+    /// データ品質フィルタ
+    /// </summary>
+    public class QualityFilter
+    {
+        private FilterSettings _settings;
+
+        public QualityFilter(FilterSettings settings = null)
+        {
+            _settings = settings ?? new FilterSettings();
+        }
+
+        /// <summary>
+        /// フィルタを適用する
+        /// </summary>
+        public FilterResult ApplyFilter(List<PositionDataPoint> data)
+        {
+            // For null or empty input, the counts stay at 0 and OriginalData is an empty list, not
+            // the null argument.
+            if (data == null || data.Count == 0)
+            {
+                return new FilterResult
+                {
+                    OriginalData = new List<PositionDataPoint>(),
+                    FilteredData = new List<PositionDataPoint>(),
+                    Settings = _settings
+                };
+            }
+
+            var result = new FilterResult
+            {
+                OriginalData = data,
+                TotalPoints = data.Count,
+                Settings = _settings
+            };
+
+            // 作業用のコピーを作成（各フィルタの結果を段階的に適用）
+            var workingData = data.Select(d => new PositionDataPoint
+            {
+                Index = d.Index,
+                Time = d.Time,
+                Lat = d.Lat,
+                Lon = d.Lon,
+                Height = d.Height,
+                Ratio = d.Ratio,
+                Q = d.Q,
+                IsValid = d.IsValid,
+                RejectReasons = new List<string>(d.RejectReasons)
+            }).ToList();
+
+            // 1. Ratioフィルタ（最優先）
+            ApplyRatioFilter(workingData);
+
+            // 2. ジャンプ検出フィルタ
+            if (_settings.EnableJumpDetection)
+            {
+                ApplyJumpDetectionFilter(workingData);
+            }
+
+            // 3. 3σフィルタ（移動平均ベース）
+            if (_settings.Enable3SigmaFilter)
+            {
+                Apply3SigmaFilter(workingData);
+            }
+
+            // 結果を集計
+            result.FilteredData = workingData.Where(d => d.IsValid).ToList();
+            result.ValidPoints = result.FilteredData.Count;
+            // Counts use substring matches on the reason texts added below. Changing those
+            // messages changes these totals, and matching reasons already present on the input are
+            // counted too.
+            result.RejectedByRatio = workingData.Count(d => 
+                d.RejectReasons.Any(r => r.Contains("Ratio")));
+            result.RejectedByJump = workingData.Count(d => 
+                d.RejectReasons.Any(r => r.Contains("ジャンプ")));
+            result.RejectedBy3Sigma = workingData.Count(d => 
+                d.RejectReasons.Any(r => r.Contains("3σ")));
+
+            return result;
+        }
+
+        /// <summary>
+        /// Ratioフィルタを適用
+        /// </summary>
+        private void ApplyRatioFilter(List<PositionDataPoint> data)
+        {
+            foreach (var point in data)
+            {
+                // The comparison is strict, so a Ratio exactly equal to the threshold is kept.
+                if (point.Ratio < _settings.MinRatioThreshold)
+                {
+                    point.IsValid = false;
+                    point.RejectReasons.Add($"Ratio不足 ({point.Ratio:F2} < {_settings.MinRatioThreshold})");
+                }
+            }
+        }
+
+        /// <summary>
+        /// ジャンプ検出フィルタを適用
+        /// </summary>
+        private void ApplyJumpDetectionFilter(List<PositionDataPoint> data)
+        {
+            // Only points still valid after the Ratio filter are checked, so each jump is measured
+            // against the previous accepted point, not the previous raw sample.
+            var validData = data.Where(d => d.IsValid).ToList();
+            if (validData.Count < 2) return;
+
+            for (int i = 1; i < validData.Count; i++)
+            {
+                // prev comes from the snapshot taken before this loop. A point rejected here still
+                // serves as the reference for the next one, so one outlier can also flag the
+                // sample after it.
+                var prev = validData[i - 1];
+                var curr = validData[i];
+
+                // 3次元距離を計算
+                double distance = Calculate3DDistance(prev.Lat, prev.Lon, prev.Height,
+                                                      curr.Lat, curr.Lon, curr.Height);
+
+                // A distance equal to the threshold counts as a jump.
+                if (distance >= _settings.JumpThresholdMeters)
+                {
+                    // ジャンプ検出
+                    var targetPoint = data.FirstOrDefault(d => d.Index == curr.Index);
+                    if (targetPoint != null)
+                    {
+                        targetPoint.IsValid = false;
+                        // The distance and threshold are shown in millimetres, for example 0.05 m
+                        // becomes 50mm.
+                        targetPoint.RejectReasons.Add($"座標ジャンプ検出 ({distance * 1000:F1}mm, 閾値={_settings.JumpThresholdMeters * 1000}mm)");
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 3σフィルタを適用（移動平均ベース）
+        /// </summary>
+        private void Apply3SigmaFilter(List<PositionDataPoint> data)
+        {
+            // The window statistics use only points that survived the Ratio and jump filters.
+            // Below MinValidDataCount the 3σ step is skipped entirely and nothing is rejected by
+            // it.
+            var validData = data.Where(d => d.IsValid).ToList();
+            if (validData.Count < _settings.MinValidDataCount) return;
+
+            // 移動平均を計算
+            var movingStats = CalculateMovingStatistics(validData);
+
+            // 各点について3σ判定
+            for (int i = 0; i < validData.Count; i++)
+            {
+                var point = validData[i];
+                var stats = movingStats[i];
+
+                // 各座標について3σ判定
+                bool isOutlierLat = Math.Abs(point.Lat - stats.MeanLat) > _settings.SigmaMultiplier * stats.StdDevLat;
+                bool isOutlierLon = Math.Abs(point.Lon - stats.MeanLon) > _settings.SigmaMultiplier * stats.StdDevLon;
+                bool isOutlierHeight = Math.Abs(point.Height - stats.MeanHeight) > _settings.SigmaMultiplier * stats.StdDevHeight;
+
+                // One combined reason is recorded per point, listing every axis that failed, so
+                // the 3σ count counts points, not axes.
+                if (isOutlierLat || isOutlierLon || isOutlierHeight)
+                {
+                    var targetPoint = data.FirstOrDefault(d => d.Index == point.Index);
+                    if (targetPoint != null)
+                    {
+                        targetPoint.IsValid = false;
+                        var reasons = new List<string>();
+                        if (isOutlierLat) reasons.Add("緯度");
+                        if (isOutlierLon) reasons.Add("経度");
+                        if (isOutlierHeight) reasons.Add("高さ");
+                        targetPoint.RejectReasons.Add($"3σ外れ値 ({string.Join(", ", reasons)})");
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 移動統計量を計算
+        /// </summary>
+        private List<MovingStatistics> CalculateMovingStatistics(List<PositionDataPoint> data)
+        {
+            var stats = new List<MovingStatistics>();
+            // Integer division, so the window spans 2*halfWindow+1 points. For example,
+            // MovingAverageWindow 5 and 4 both give halfWindow 2, which is 5 points.
+            int halfWindow = _settings.MovingAverageWindow / 2;
+
+            for (int i = 0; i < data.Count; i++)
+            {
+                // Windows are clamped at the ends rather than padded. With halfWindow 2, point 0
+                // uses points 0..2, which is 3 values, so edge statistics come from fewer samples.
+                int start = Math.Max(0, i - halfWindow);
+                int end = Math.Min(data.Count - 1, i + halfWindow);
+                // The window includes the point under test, so a large outlier also inflates its
+                // own mean and standard deviation.
+                var window = data.Skip(start).Take(end - start + 1).ToList();
+
+                var stat = new MovingStatistics
+                {
+                    Index = i,
+                    MeanLat = window.Average(p => p.Lat),
+                    MeanLon = window.Average(p => p.Lon),
+                    MeanHeight = window.Average(p => p.Height),
+                    StdDevLat = CalculateStdDev(window.Select(p => p.Lat)),
+                    StdDevLon = CalculateStdDev(window.Select(p => p.Lon)),
+                    StdDevHeight = CalculateStdDev(window.Select(p => p.Height))
+                };
+
+                stats.Add(stat);
+            }
+
+            return stats;
+        }
+
+        /// <summary>
+        /// 3次元距離を計算（メートル）
+        /// </summary>
+        private double Calculate3DDistance(double lat1, double lon1, double h1,
+                                           double lat2, double lon2, double h2)
+        {
+            // 簡易的な計算（平面近似）
+            // 緯度1度 ≈ 111,320m、経度1度 ≈ 111,320m × cos(緯度)
+            const double metersPerDegreeLat = 111320.0;
+            // The east-west scale uses the first point's latitude only. For example, at 35° cos ≈
+            // 0.819, so 1° of longitude ≈ 91,200 m, while 0.00001° of latitude ≈ 1.11 m.
+            double metersPerDegreeLon = metersPerDegreeLat * Math.Cos(lat1 * Math.PI / 180.0);
+
+            double dLat = (lat2 - lat1) * metersPerDegreeLat;
+            double dLon = (lon2 - lon1) * metersPerDegreeLon;
+            double dH = h2 - h1;
+
+            // Horizontal offsets in metres are combined with the raw height difference as a
+            // straight-line distance, which is then compared with JumpThresholdMeters.
+            return Math.Sqrt(dLat * dLat + dLon * dLon + dH * dH);
+        }
+
+        /// <summary>
+        /// 標準偏差を計算
+        /// </summary>
+        private double CalculateStdDev(IEnumerable<double> values)
+        {
+            var valueList = values.ToList();
+            if (valueList.Count < 2) return 0;
+
+            double mean = valueList.Average();
+            double sumSquaredDiff = valueList.Sum(v => Math.Pow(v - mean, 2));
+            // This divides by N (population form), not N-1. For example, the values 1 and 3 give
+            // mean 2 and a standard deviation of 1.
+            return Math.Sqrt(sumSquaredDiff / valueList.Count);
+        }
+
+        /// <summary>
+        /// フィルタ結果のサマリを生成
+        /// </summary>
+        public static string GenerateSummary(FilterResult result)
+        {
+            if (result == null)
+                return "フィルタ結果がありません";
+
+            var sb = new StringBuilder();
+            sb.AppendLine("=== データ品質フィルタリング結果 ===");
+            sb.AppendLine($"総データ数    : {result.TotalPoints}");
+            sb.AppendLine($"有効データ数  : {result.ValidPoints} ({result.ValidationRate:F1}%)");
+            sb.AppendLine($"除外データ数  : {result.TotalPoints - result.ValidPoints}");
+            sb.AppendLine();
+            sb.AppendLine("除外内訳:");
+            sb.AppendLine($"  Ratio不足      : {result.RejectedByRatio}件");
+            sb.AppendLine($"  座標ジャンプ   : {result.RejectedByJump}件");
+            sb.AppendLine($"  3σ外れ値      : {result.RejectedBy3Sigma}件");
+            sb.AppendLine();
+            sb.AppendLine("フィルタ設定:");
+            // Settings is dereferenced without a check. Results from ApplyFilter always carry it.
+            sb.AppendLine($"  Ratio閾値      : {result.Settings.MinRatioThreshold}");
+            sb.AppendLine($"  ジャンプ閾値   : {result.Settings.JumpThresholdMeters * 1000:F0}mm");
+            sb.AppendLine($"  移動平均窓     : {result.Settings.MovingAverageWindow}点");
+            sb.AppendLine($"  σ倍率         : {result.Settings.SigmaMultiplier}");
+
+            return sb.ToString();
+        }
+    }
+
+    /// <summary>
+    /// 移動統計量
+    /// </summary>
+    class MovingStatistics
+    {
+        public int Index { get; set; }
+        public double MeanLat { get; set; }
+        public double MeanLon { get; set; }
+        public double MeanHeight { get; set; }
+        public double StdDevLat { get; set; }
+        public double StdDevLon { get; set; }
+        public double StdDevHeight { get; set; }
+    }
+}
+
+namespace BaselineSolver.Models
+{
+    /// <summary>
+    /// rnx2rtkp実行時の詳細設定を保持するクラス
+    /// </summary>
+    public class Rnx2RtkpSettings
+    {
+        /// <summary>
+        /// 基地局種別
+        /// </summary>
+        public BaseStationType BaseStationType { get; set; }
+
+        /// <summary>
+        /// 基地局位置指定方法
+        /// </summary>
+        public BasePosType BasePosType { get; set; }
+
+        /// <summary>
+        /// 固定緯度
+        /// </summary>
+        public double BasePos1 { get; set; }
+
+        /// <summary>
+        /// 固定経度
+        /// </summary>
+        public double BasePos2 { get; set; }
+
+        /// <summary>
+        /// 固定高さ
+        /// </summary>
+        public double BasePos3 { get; set; }
+
+        /// <summary>
+        /// ローバー局の観測データファイルパス
+        /// </summary>
+        public string RoverObsPath { get; set; }
+
+        /// <summary>
+        /// 基地局の観測データファイルパス
+        /// </summary>
+        public string BaseObsPath { get; set; }
+
+        /// <summary>
+        /// 測位方法
+        /// </summary>
+        public int PosMode { get; set; } = 3;
+
+        /// <summary>
+        /// 周波数
+        /// </summary>
+        public int Frequency { get; set; } = 2;
+
+        /// <summary>
+        /// 仰角マスク（単位: 度）
+        /// </summary>
+        public double ElMask { get; set; } = 15.0;
+
+        /// <summary>
+        /// 使用する衛星システム（フラグで指定）
+        /// </summary>
+        public NavSysFlags NavSys { get; set; } = NavSysFlags.GPS | NavSysFlags.GLO;
+
+        /// <summary>
+        /// Ambiguity Resolution（AR）モード
+        /// </summary>
+        public int ArMode { get; set; } = 3;
+
+        /// <summary>
+        /// AR判定閾値
+        /// </summary>
+        public double ArThres { get; set; } = 3.0;
+
+        /// <summary>
+        /// AR リセット設定
+        /// </summary>
+        public int ArReset { get; set; } = 1;
+
+        /// <summary>
+        /// 電離層遅延補正方法
+        /// </summary>
+        public int IonoOpt { get; set; } = 1;
+
+        /// <summary>
+        /// 対流圏遅延補正方法
+        /// </summary>
+        public int TropOpt { get; set; } = 1;
+    }
+}
+
+namespace BaselineSolver.Models
+{
+    /// <summary>
+    /// 1セッションの処理結果を保持するクラス
+    /// </summary>
+    public class SessionResult
+    {
+        /// <summary>セッション番号</summary>
+        public int SessionNo { get; set; }
+        
+        /// <summary>ローバー局観測データのディレクトリパス</summary>
+        public string RawDir { get; set; }
+        
+        /// <summary>基地局観測データのディレクトリパス</summary>
+        public string BaseDir { get; set; }
+        
+        /// <summary>セッション名</summary>
+        public string SessionName { get; set; }
+        
+        /// <summary>処理結果のリスト</summary>
+        public List<MainWindow.AnalysisResult> Results { get; set; }
+        
+        /// <summary>解析済みPOSファイルのパス辞書</summary>
+        public Dictionary<string, string> PosFilePaths { get; set; }
+        
+        /// <summary>処理開始時刻</summary>
+        public DateTime StartTime { get; set; }
+        
+        /// <summary>処理終了時刻</summary>
+        public DateTime EndTime { get; set; }
+        
+        /// <summary>処理が成功したかどうか</summary>
+        public bool IsSuccess { get; set; }
+        
+        /// <summary>セッション結果が有効かどうか</summary>
+        public bool IsValid { get; set; }
+        
+        /// <summary>エラーメッセージ（失敗時）</summary>
+        public string ErrorMessage { get; set; }
+        
+        /// <summary>処理状態（初期値 "準備中"）</summary>
+        public string Status { get; set; }
+        
+        /// <summary>総処理点数（Resultsの件数）</summary>
+        public int TotalPoints { get; set; }
+        
+        /// <summary>有効点数（Fix または Float 状態の点数）</summary>
+        public int ValidPoints { get; set; }
+        
+        /// <summary>成功点数（Fix 状態の点数）</summary>
+        public int SuccessPoints { get; set; }
+        
+        /// <summary>失敗点数（Fix でも Float でもない状態の点数）</summary>
+        public int FailedPoints { get; set; }
+        
+        /// <summary>処理点数（TotalPointsのエイリアス）</summary>
+        public int ProcessedPoints 
+        { 
+            // The setter writes TotalPoints, so either name updates the same value.
+            get => TotalPoints; 
+            set => TotalPoints = value; 
+        }
+        
+        /// <summary>平均Fix率（%）</summary>
+        public double AverageFixRate { get; set; }
+
+        /// <summary>
+        /// コンストラクタ
+        /// 各プロパティを初期値に設定
+        /// </summary>
+        public SessionResult()
+        {
+            Results = new List<MainWindow.AnalysisResult>();
+            PosFilePaths = new Dictionary<string, string>();
+            StartTime = DateTime.Now;
+            EndTime = DateTime.Now;
+            IsSuccess = false;
+            // IsValid starts true, and only Validate changes it.
+            IsValid = true;
+            ErrorMessage = string.Empty;
+            RawDir = string.Empty;
+            BaseDir = string.Empty;
+            SessionName = string.Empty;
+            Status = "準備中";
+            TotalPoints = 0;
+            ValidPoints = 0;
+            SuccessPoints = 0;
+            FailedPoints = 0;
+            AverageFixRate = 0.0;
+        }
+
+        /// <summary>
+        /// セッション結果の有効性を検証
+        /// RawDirが空でなく、かつResultsが1件以上の場合に有効と判定
+        /// </summary>
+        public void Validate()
+        {
+            // A null Results list is treated as invalid rather than throwing.
+            IsValid = !string.IsNullOrEmpty(RawDir) && Results != null && Results.Count > 0;
+        }
+
+        /// <summary>
+        /// 統計情報を更新
+        /// TotalPoints、ValidPoints、SuccessPoints、FailedPoints、AverageFixRateを計算
+        /// </summary>
+        public void UpdateStatistics()
+        {
+            if (Results == null || Results.Count == 0)
+            {
+                TotalPoints = 0;
+                ValidPoints = 0;
+                SuccessPoints = 0;
+                FailedPoints = 0;
+                AverageFixRate = 0.0;
+                return;
+            }
+
+            TotalPoints = Results.Count;
+            // Status strings are compared exactly and case-sensitively. Any other value, including
+            // null, counts as failed, so Valid plus Failed always equals Total.
+            ValidPoints = Results.Count(r => r.Status == "Fix" || r.Status == "Float");
+            SuccessPoints = Results.Count(r => r.Status == "Fix");
+            FailedPoints = Results.Count(r => r.Status != "Fix" && r.Status != "Float");
+
+            // 平均Fix率を計算
+            var fixRates = Results
+                .Where(r => !string.IsNullOrEmpty(r.FixRate))
+                .Select(r => 
+                {
+                    double rate;
+                    // "%" and whitespace are removed before parsing, so "95.2 %" becomes 95.2. An
+                    // unparsable value counts as 0 and lowers the average rather than being
+                    // skipped.
+                    return double.TryParse(r.FixRate.Replace("%", "").Trim(), out rate) ? rate : 0.0;
+                })
+                .ToList();
+            
+            AverageFixRate = fixRates.Any() ? fixRates.Average() : 0.0;
+        }
+    }
+}
+
+namespace BaselineSolver.Models
+{
+    /// <summary>
+    /// 基準点測量成果表データモデル
+    /// </summary>
+    public class SurveyReport
+    {
+        public string ProjectName { get; set; }
+        public string SurveyArea { get; set; }
+        public string SurveyPurpose { get; set; }
+        public DateTime SurveyDate { get; set; }
+        public string Contractor { get; set; }
+        public string Surveyor { get; set; }
+        public string GnssReceiver { get; set; }
+        public string ReceiverSerialNo { get; set; }
+        public string Antenna { get; set; }
+        public string AntennaSerialNo { get; set; }
+        public string ReferencePointName { get; set; }
+        public string ReferencePointType { get; set; }
+        public double ReferencePointLat { get; set; }
+        public double ReferencePointLon { get; set; }
+        public double ReferencePointHeight { get; set; }
+        public double AverageHorizontalPrecision { get; set; }
+        public double AverageVerticalPrecision { get; set; }
+        public double MaxHorizontalPrecision { get; set; }
+        public double MaxVerticalPrecision { get; set; }
+        public DateTime? InspectionDate { get; set; }
+        public string Inspector { get; set; }
+        public string InspectionResult { get; set; }
+        public string Notes { get; set; }
+        public string WeatherConditions { get; set; }
+        public int SessionCount { get; set; }
+        public string SurveyMethod { get; set; } = "GNSS測量（RTK-GNSS法）";
+        public string WorkStandard { get; set; } = "作業規程の準則（平成20年3月31日国土交通省告示第413号）";
+        public string AccuracyClass { get; set; } = "3級基準点測量";
+        public string GeodeticDatum { get; set; } = "世界測地系（測地成果2024）";
+        public List<SurveyReportPoint> Points { get; set; } = new List<SurveyReportPoint>();
+    }
+
+    /// <summary>
+    /// 基準点測量成果表の個別点データ
+    /// </summary>
+    public class SurveyReportPoint
+    {
+        public string PointNo { get; set; }
+        public string PointName { get; set; }
+        public double Latitude { get; set; }
+        public double Longitude { get; set; }
+        public double EllipsoidHeight { get; set; }
+        public int? CoordinateSystemNo { get; set; }
+        public double? X { get; set; }
+        public double? Y { get; set; }
+        public double? GeoidHeight { get; set; }
+        public double? Elevation { get; set; }
+        public double HorizontalPrecision { get; set; }
+        public double VerticalPrecision { get; set; }
+        public int SessionCount { get; set; }
+        public double FixRate { get; set; }
+        public double StdDevLat { get; set; }
+        public double StdDevLon { get; set; }
+        public double StdDevHeight { get; set; }
+        public double ConfidenceIntervalLat { get; set; }
+        public double ConfidenceIntervalLon { get; set; }
+        public double ConfidenceIntervalHeight { get; set; }
+        public string QualityGrade { get; set; }
+        public bool IsAccepted { get; set; }
+        public DateTime ObservationDate { get; set; }
+        public TimeSpan ObservationDuration { get; set; }
+        public string Remarks { get; set; }
+        public string GeoidModel { get; set; } = "日本のジオイド2011（Ver.2.1）";
+    }
+}
+
+namespace BaselineSolver.Commands
+{
+    /// <summary>
+    /// ICommandの簡易実装
+    /// シンプルなアクションをWPFのButtonにバインドするために使用
+    /// </summary>
+    public class RelayCommand : System.Windows.Input.ICommand
+    {
+        private readonly Action _execute;
+
+        public RelayCommand(Action execute)
+        {
+            _execute = execute;
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            // The command is always executable, and CanExecuteChanged is never raised, so bound
+            // buttons are never disabled through it.
+            return true;
+        }
+
+        public void Execute(object parameter)
+        {
+            // A null action given to the constructor only fails here, when the command runs.
+            _execute.Invoke();
+        }
+
+        public event EventHandler CanExecuteChanged;
+    }
+}
