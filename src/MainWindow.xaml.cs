@@ -25,3 +25,29 @@ namespace BaselineSolver
         Error            // ⑤ エラー（途中終了、ファイル不足など）
     }
 }
+
+namespace BaselineSolver
+{
+    public partial class MainWindow : Window
+    {
+        private AppState _state = AppState.NotConfigured;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            SetState(AppState.NotConfigured);
+        }
+
+        private void SetState(AppState state)
+        {
+            _state = state;
+            TxtStatus.Text = $"状態: {state}";
+        }
+
+        private void Log(string message)
+        {
+            TxtLog.AppendText(message + Environment.NewLine);
+            TxtLog.ScrollToEnd();
+        }
+    }
+}

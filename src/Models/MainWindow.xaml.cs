@@ -9,8 +9,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using ScottPlot;
-using ScottPlot.WPF;
 using BaselineSolver.Enums;
 using BaselineSolver.Models;
 using BaselineSolver.Commands;

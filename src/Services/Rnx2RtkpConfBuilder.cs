@@ -51,7 +51,7 @@ namespace BaselineSolver.Services
             // ----- 基準点座標タイプ・位置 -----
             switch (s.BaseStationType)
             {
-                case BaseStationType.BaseExactXYZ:
+                case BaseStationType.Fixed:
                     // 固定基準点: ant2-pos1/pos2/pos3 は必須
                     var baseType = s.BasePosType == BasePosType.LLH ? "llh" : "xyz";
                     sb.AppendLine($"ant2-postype     ={baseType}");
@@ -72,7 +72,7 @@ namespace BaselineSolver.Services
                     break;
 
                 case BaseStationType.BaseRtcm:
-                case BaseStationType.BaseVrs:
+                case BaseStationType.VRS:
                     // RTCM/VRS: ant2-postype はRINEXヘッダから自動取得
                     sb.AppendLine("ant2-postype     =rinexhead");
                     break;
