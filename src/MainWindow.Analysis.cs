@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using BaselineSolver.Enums;
+using BaselineSolver.Models;
+using BaselineSolver.Services;
 
 namespace BaselineSolver
 {
@@ -60,5 +65,130 @@ namespace BaselineSolver
             }
             return records;
         }
+
+        /// <summary>
+        /// The project's sessions: each subfolder holding RAW, in name order, or the project
+        /// folder itself when it holds RAW.
+        /// </summary>
+        public static List<string> FindSessionDirs(string projectDir)
+        {
+            if (Directory.Exists(Path.Combine(projectDir, "RAW")))
+                return new List<string> { projectDir };
+            return Directory.GetDirectories(projectDir)
+                .Where(d => Directory.Exists(Path.Combine(d, "RAW")))
+                .OrderBy(d => d, StringComparer.Ordinal)
+                .ToList();
+        }
+
+        /// <summary>
+        /// Analyses one session folder: writes RESULT/rnx2rtkp.conf, runs rnx2rtkp once per rover
+        /// observation file in RAW against the base observations, and reads each .pos back.
+        /// </summary>
+        public static SessionResult AnalyzeSession(int sessionNo, string sessionDir, Rnx2RtkpSettings settings, Action<string> log = null)
+        {
+            var session = new SessionResult
+            {
+                SessionNo = sessionNo,
+                SessionName = Path.GetFileName(Path.TrimEndingDirectorySeparator(sessionDir)),
+                RawDir = Path.Combine(sessionDir, "RAW"),
+                BaseDir = Path.Combine(sessionDir, "BASE"),
+                StartTime = DateTime.Now
+            };
+
+            try
+            {
+                var roverFiles = FindFiles(session.RawDir, IsObsFile);
+                var navFiles = FindFiles(session.RawDir, IsNavFile).Concat(FindFiles(session.BaseDir, IsNavFile)).ToList();
+                string baseObs = settings.BaseStationType == BaseStationType.Fixed
+                    ? settings.BaseObsPath
+                    : FindFiles(session.BaseDir, IsObsFile).FirstOrDefault();
+                if (roverFiles.Count == 0 || string.IsNullOrEmpty(baseObs))
+                    throw new InvalidOperationException(roverFiles.Count == 0 ? "ローバー観測ファイルがありません" : "基準局観測ファイルがありません");
+
+                var resultDir = Path.Combine(sessionDir, "RESULT");
+                Directory.CreateDirectory(resultDir);
+                var confPath = Path.Combine(resultDir, "rnx2rtkp.conf");
+                File.WriteAllText(confPath, Rnx2RtkpConfBuilder.Build(settings));
+
+                foreach (var rover in roverFiles)
+                {
+                    var pointName = Path.GetFileNameWithoutExtension(rover);
+                    var posPath = Path.Combine(resultDir, pointName + ".pos");
+                    File.Delete(posPath);
+                    log?.Invoke($"[{session.SessionName}] rnx2rtkp: {Path.GetFileName(rover)}");
+                    RunRnx2Rtkp(confPath, posPath, rover, baseObs, navFiles);
+
+                    var records = File.Exists(posPath) ? ReadPosFile(posPath) : new List<PosRecord>();
+                    var result = CreateAnalysisResult(pointName, records);
+                    session.Results.Add(result);
+                    session.PosFilePaths[pointName] = posPath;
+                    log?.Invoke($"[{session.SessionName}] {pointName}: {result.Status} (FIX率 {result.FixRate}%)");
+                }
+
+                session.IsSuccess = session.Results.Any(r => r.Status != "失敗");
+                session.Status = session.IsSuccess ? "完了" : "失敗";
+                if (!session.IsSuccess) session.ErrorMessage = "解が得られませんでした";
+            }
+            catch (Exception ex)
+            {
+                session.IsSuccess = false;
+                session.Status = "失敗";
+                session.ErrorMessage = ex.Message;
+                log?.Invoke($"[{session.SessionName}] エラー: {ex.Message}");
+            }
+
+            session.EndTime = DateTime.Now;
+            session.UpdateStatistics();
+            session.Validate();
+            return session;
+        }
+
+        /// <summary>
+        /// One rover's row: the FIX rate over all epochs, and the mean of the FIX epochs that pass
+        /// the quality filter, else of the FLOAT epochs.
+        /// </summary>
+        public static AnalysisResult CreateAnalysisResult(string pointName, List<PosRecord> records)
+        {
+            var result = new AnalysisResult { FileName = pointName, Lat = "-", Lon = "-", Hgt = "-", Status = "失敗" };
+            result.FixRate = (records.Count > 0 ? records.Count(r => r.Q == 1) * 100.0 / records.Count : 0).ToString("F1");
+
+            var points = records.Select((r, i) => new PositionDataPoint
+            {
+                Index = i, Time = r.Time, Lat = r.Lat, Lon = r.Lon, Height = r.Hgt, Ratio = r.Ratio, Q = r.Q
+            }).ToList();
+            var fixPoints = new QualityFilter().ApplyFilter(points).FilteredData.Where(p => p.Q == 1).ToList();
+            var used = fixPoints.Any() ? fixPoints : points.Where(p => p.Q == 2).ToList();
+            if (used.Any())
+            {
+                result.Lat = used.Average(p => p.Lat).ToString("F9");
+                result.Lon = used.Average(p => p.Lon).ToString("F9");
+                result.Hgt = used.Average(p => p.Height).ToString("F4");
+                result.Status = fixPoints.Any() ? "Fix" : "Float";
+            }
+            return result;
+        }
+
+        private static void RunRnx2Rtkp(string confPath, string posPath, string roverObs, string baseObs, List<string> navFiles)
+        {
+            var psi = new ProcessStartInfo(OperatingSystem.IsWindows() ? "rnx2rtkp.exe" : "rnx2rtkp")
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true
+            };
+            foreach (var arg in new[] { "-k", confPath, "-o", posPath, roverObs, baseObs }.Concat(navFiles))
+                psi.ArgumentList.Add(arg);
+            using var process = Process.Start(psi);
+            process.WaitForExit();
+        }
+
+        private static List<string> FindFiles(string dir, Func<string, bool> match)
+            => Directory.Exists(dir)
+                ? Directory.GetFiles(dir).Where(f => match(Path.GetExtension(f).ToLowerInvariant())).OrderBy(f => f, StringComparer.Ordinal).ToList()
+                : new List<string>();
+
+        // RINEX 2 names end in .YYo (observations) and .YYn / .YYg (GPS / GLONASS navigation).
+        private static bool IsObsFile(string ext) => ext == ".obs" || (ext.Length == 4 && ext[3] == 'o');
+
+        private static bool IsNavFile(string ext) => ext == ".nav" || (ext.Length == 4 && (ext[3] == 'n' || ext[3] == 'g'));
     }
 }

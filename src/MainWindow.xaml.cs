@@ -9,6 +9,8 @@ using System.Windows.Controls;
 using BaselineSolver.Builders;
 using BaselineSolver.Models;
 using BaselineSolver.Enums;
+using BaselineSolver.Services;
+using BaselineSolver.Validation;
 
 namespace BaselineSolver
 {
@@ -31,6 +33,8 @@ namespace BaselineSolver
     public partial class MainWindow : Window
     {
         private AppState _state = AppState.NotConfigured;
+        private List<string> _sessionDirs = new List<string>();
+        private List<SessionResult> _sessions = new List<SessionResult>();
 
         public MainWindow()
         {
@@ -48,6 +52,74 @@ namespace BaselineSolver
         {
             TxtLog.AppendText(message + Environment.NewLine);
             TxtLog.ScrollToEnd();
+        }
+
+        private SessionResult SelectedSession => CmbSession.SelectedItem as SessionResult;
+
+        private void BtnSelectProject_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "プロジェクトフォルダを選択" };
+            if (dialog.ShowDialog(this) != true) return;
+
+            _sessionDirs = FindSessionDirs(dialog.FolderName);
+            if (_sessionDirs.Count == 0)
+            {
+                MessageBox.Show("RAW フォルダを含むセッションがありません", "プロジェクト", MessageBoxButton.OK, MessageBoxImage.Warning);
+                SetState(AppState.NotConfigured);
+                return;
+            }
+            _sessions = new List<SessionResult>();
+            CmbSession.ItemsSource = null;
+            ResultGrid.ItemsSource = null;
+            Log($"プロジェクト: {dialog.FolderName} ({_sessionDirs.Count} セッション)");
+            SetState(AppState.Ready);
+        }
+
+        private async void BtnRun_Click(object sender, RoutedEventArgs e)
+        {
+            if (_sessionDirs.Count == 0)
+            {
+                MessageBox.Show("プロジェクトフォルダを選択してください", "解析実行", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            var settings = Rnx2RtkpSettingsService.Load() ?? new Rnx2RtkpSettings();
+            var validation = Rnx2RtkpValidator.Validate(settings);
+            if (!validation.IsValid)
+            {
+                MessageBox.Show(string.Join("\n", validation.Errors), "設定エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+            try
+            {
+                Rnx2RtkpSettingsService.ValidateForExecution(settings);
+            }
+            catch (InvalidOperationException ex)
+            {
+                MessageBox.Show(ex.Message, "設定エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            SetState(AppState.Running);
+            BtnRun.IsEnabled = false;
+            Action<string> log = message => Dispatcher.Invoke(() => Log(message));
+            var dirs = _sessionDirs;
+            _sessions = await Task.Run(() => dirs.Select((dir, i) => AnalyzeSession(i + 1, dir, settings, log)).ToList());
+            foreach (var session in _sessions)
+            {
+                MultiSessionAnalyzer.ValidateSession(session);
+                Log($"セッション{session.SessionNo} {session.SessionName}: {session.Status} " +
+                    $"(Fix {session.SuccessPoints}/{session.TotalPoints}点, 平均FIX率 {session.AverageFixRate:F1}%) {session.ErrorMessage}");
+            }
+            BtnRun.IsEnabled = true;
+            CmbSession.ItemsSource = _sessions;
+            CmbSession.SelectedIndex = 0;
+            SetState(_sessions.All(s => s.IsSuccess) ? AppState.Completed : AppState.Error);
+        }
+
+        private void CmbSession_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ResultGrid.ItemsSource = SelectedSession?.Results;
         }
     }
 }

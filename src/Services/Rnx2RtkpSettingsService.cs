@@ -38,9 +38,8 @@ namespace BaselineSolver.Services
         /// </summary>
         public static void ValidateForExecution(Rnx2RtkpSettings s)
         {
-            // Only the RTCM type requires auto; VRS falls to the other branch and is rejected with
-            // auto.
-            if (s.BaseStationType == Enums.BaseStationType.BaseRtcm)
+            // RTCM and VRS take the base position from the RINEX header, so both require auto.
+            if (s.BaseStationType == Enums.BaseStationType.BaseRtcm || s.BaseStationType == Enums.BaseStationType.VRS)
             {
                 if (s.BasePosType != Enums.BasePosType.Auto)
                     throw new System.InvalidOperationException(
