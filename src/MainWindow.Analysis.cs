@@ -121,7 +121,7 @@ namespace BaselineSolver
                     var records = File.Exists(posPath) ? ReadPosFile(posPath) : new List<PosRecord>();
                     var result = CreateAnalysisResult(pointName, records);
                     session.Results.Add(result);
-                    session.PosFilePaths[pointName] = posPath;
+                    if (File.Exists(posPath)) session.PosFilePaths[pointName] = posPath;
                     log?.Invoke($"[{session.SessionName}] {pointName}: {result.Status} (FIX率 {result.FixRate}%)");
                 }
 

@@ -117,6 +117,34 @@ namespace BaselineSolver
             SetState(_sessions.All(s => s.IsSuccess) ? AppState.Completed : AppState.Error);
         }
 
+        private void BtnSettings_Click(object sender, RoutedEventArgs e)
+        {
+            new Views.Rnx2RtkpConfigView { Owner = this }.ShowDialog();
+        }
+
+        private void BtnFixFloat_Click(object sender, RoutedEventArgs e)
+        {
+            if (ResultGrid.SelectedItem is not AnalysisResult row)
+            {
+                MessageBox.Show("点を選択してください", "FIX/FLOAT", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            var withPoint = _sessions.Where(s => s.PosFilePaths.ContainsKey(row.FileName)).ToList();
+            if (withPoint.Count == 1)
+            {
+                new FixFloatVisualizer().ShowTimeSeries(withPoint[0].PosFilePaths[row.FileName]);
+                return;
+            }
+            var sessionData = withPoint.Select(s => new Views.SessionDataForVisualization
+            {
+                SessionNo = s.SessionNo,
+                PointName = row.FileName,
+                Records = ReadPosFile(s.PosFilePaths[row.FileName])
+            }).ToList();
+            new Views.FixFloatVisualizerWindow(sessionData, row.FileName) { Owner = this }.Show();
+        }
+
         private void CmbSession_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ResultGrid.ItemsSource = SelectedSession?.Results;

@@ -123,7 +123,7 @@ namespace BaselineSolver.Builders
             {
                 0 => "OFF",
                 1 => "Continuous",
-                2 => "Fix and Hold",
+                3 => "Fix and Hold",
                 _ => $"Unknown({v})"
             };
 

@@ -10,6 +10,7 @@ public class FixFloatVisualizer
     /// </summary>
     public void ShowTimeSeries(string posFilePath)
     {
+        new Views.FixFloatVisualizerWindow(posFilePath, System.IO.Path.GetFileNameWithoutExtension(posFilePath)).Show();
     }
 }
 }

@@ -68,6 +68,8 @@ namespace BaselineSolver.ViewModels
                 // but stay stored unchanged until the user picks an option.
                 Settings.IonoOpt = 1; // BRDC をデフォルトに
             }
+            // 読み込んだ基準局種別に合わせて座標タイプのロックを反映する
+            OnBaseStationTypeChanged();
             // The Settings setter built the summary before IonoOpt was corrected, so it is rebuilt
             // here to show the corrected value.
             TxtRnxSummary = Rnx2RtkpSummaryBuilder.Build(Settings);
