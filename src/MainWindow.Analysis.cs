@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using BaselineSolver.Enums;
 using BaselineSolver.Models;
 using BaselineSolver.Services;
@@ -166,6 +167,34 @@ namespace BaselineSolver
                 result.Status = fixPoints.Any() ? "Fix" : "Float";
             }
             return result;
+        }
+
+        /// <summary>
+        /// Combines the analysed sessions: consistency findings to the log, per-point statistics,
+        /// Grubbs outliers (flagged on the observations, kept by point name) and the average.
+        /// </summary>
+        public static (MultiSessionResult Combined, Dictionary<string, OutlierReport> Outliers, MultiPointAverageResult Average)
+            CombineSessions(List<SessionResult> sessions, Action<string> log = null)
+        {
+            foreach (var issue in MultiSessionAnalyzer.CheckConsistency(sessions))
+                log?.Invoke("⚠ " + issue);
+            var combined = MultiSessionAnalyzer.CombineSessions(sessions);
+            var outliers = combined.PointStats.ToDictionary(p => p.Key, p => OutlierDetector.DetectOutliers(p.Value));
+            var average = StatisticalAverageCalculator.CalculateMultiPoint(combined);
+            log?.Invoke(StatisticalAverageCalculator.ExportToText(average));
+            return (combined, outliers, average);
+        }
+
+        /// <summary>
+        /// Writes the five CSV exports of the average into the folder, UTF-8.
+        /// </summary>
+        public static void WriteCsvFiles(string folder, MultiSessionResult combined, MultiPointAverageResult average, Dictionary<string, OutlierReport> outliers)
+        {
+            File.WriteAllText(Path.Combine(folder, "平均計算結果.csv"), CsvExportService.ExportAverageResultToCsv(average), Encoding.UTF8);
+            File.WriteAllText(Path.Combine(folder, "セッション詳細.csv"), CsvExportService.ExportSessionDetailToCsv(combined), Encoding.UTF8);
+            File.WriteAllText(Path.Combine(folder, "点別統計.csv"), CsvExportService.ExportPointStatisticsToCsv(combined), Encoding.UTF8);
+            File.WriteAllText(Path.Combine(folder, "外れ値レポート.csv"), CsvExportService.ExportOutlierReportToCsv(outliers), Encoding.UTF8);
+            File.WriteAllText(Path.Combine(folder, "統合結果.csv"), CsvExportService.ExportMasterCsv(combined, average, outliers), Encoding.UTF8);
         }
 
         private static void RunRnx2Rtkp(string confPath, string posPath, string roverObs, string baseObs, List<string> navFiles)

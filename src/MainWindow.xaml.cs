@@ -35,6 +35,9 @@ namespace BaselineSolver
         private AppState _state = AppState.NotConfigured;
         private List<string> _sessionDirs = new List<string>();
         private List<SessionResult> _sessions = new List<SessionResult>();
+        private MultiSessionResult _combined;
+        private Dictionary<string, OutlierReport> _outliers;
+        private MultiPointAverageResult _average;
 
         public MainWindow()
         {
@@ -143,6 +146,78 @@ namespace BaselineSolver
                 Records = ReadPosFile(s.PosFilePaths[row.FileName])
             }).ToList();
             new Views.FixFloatVisualizerWindow(sessionData, row.FileName) { Owner = this }.Show();
+        }
+
+        private void BtnCombine_Click(object sender, RoutedEventArgs e)
+        {
+            if (_sessions.Count == 0)
+            {
+                MessageBox.Show("先に解析を実行してください", "統合解析", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            (_combined, _outliers, _average) = CombineSessions(_sessions, Log);
+        }
+
+        /// <summary>The exports and the report need the average; says so when there is none yet.</summary>
+        private bool HasAverage()
+        {
+            if (_average != null) return true;
+            MessageBox.Show("先に統合解析を実行してください", "出力", MessageBoxButton.OK, MessageBoxImage.Information);
+            return false;
+        }
+
+        private void BtnCsv_Click(object sender, RoutedEventArgs e)
+        {
+            if (!HasAverage()) return;
+            var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "CSV の出力先フォルダ" };
+            if (dialog.ShowDialog(this) != true) return;
+            WriteCsvFiles(dialog.FolderName, _combined, _average, _outliers);
+            Log($"CSV 出力: {dialog.FolderName}");
+        }
+
+        private void BtnKml_Click(object sender, RoutedEventArgs e)
+        {
+            if (!HasAverage()) return;
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "KML (*.kml)|*.kml|KMZ (*.kmz)|*.kmz", FileName = "result.kml" };
+            if (dialog.ShowDialog(this) != true) return;
+            var kml = KmlExportService.GenerateKml(_average);
+            if (dialog.FileName.EndsWith(".kmz", StringComparison.OrdinalIgnoreCase))
+                KmlExportService.SaveAsKmz(kml, dialog.FileName);
+            else
+                System.IO.File.WriteAllText(dialog.FileName, kml, System.Text.Encoding.UTF8);
+            Log($"KML 出力: {dialog.FileName}");
+        }
+
+        private void BtnGeoJson_Click(object sender, RoutedEventArgs e)
+        {
+            if (!HasAverage()) return;
+            var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "GeoJSON の出力先フォルダ" };
+            if (dialog.ShowDialog(this) != true) return;
+            GeoJsonExportService.SaveGeoJsonWithHtml(_average, dialog.FolderName);
+            Log($"GeoJSON/HTML 出力: {dialog.FolderName}");
+        }
+
+        private void BtnSurveyReport_Click(object sender, RoutedEventArgs e)
+        {
+            if (!HasAverage()) return;
+            var input = new Views.SurveyReportDialog { Owner = this };
+            if (input.ShowDialog() != true) return;
+
+            var report = SurveyReportGenerator.CreateSurveyReport(_combined, _average, input.ProjectName, input.SurveyArea);
+            report.Contractor = input.Contractor;
+            report.Surveyor = input.Surveyor;
+            report.GnssReceiver = input.GnssReceiver;
+            report.ReceiverSerialNo = input.ReceiverSerialNo;
+            report.Antenna = input.Antenna;
+            report.AntennaSerialNo = input.AntennaSerialNo;
+            report.ReferencePointName = input.ReferencePointName;
+            if (!string.IsNullOrEmpty(input.Notes))
+                report.Notes = string.IsNullOrEmpty(report.Notes) ? input.Notes : report.Notes + "\n\n" + input.Notes;
+
+            var save = new Microsoft.Win32.SaveFileDialog { Filter = "テキスト (*.txt)|*.txt", FileName = $"{input.ProjectName}_成果簿.txt" };
+            if (save.ShowDialog(this) != true) return;
+            System.IO.File.WriteAllText(save.FileName, SurveyReportGenerator.ExportToText(report), System.Text.Encoding.UTF8);
+            Log($"成果簿出力: {save.FileName}");
         }
 
         private void CmbSession_SelectionChanged(object sender, SelectionChangedEventArgs e)

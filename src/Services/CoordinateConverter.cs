@@ -68,7 +68,7 @@ public static class CoordinateConverter
         var N = A / Math.Sqrt(1 - e2 * Math.Sin(lat) * Math.Sin(lat));
 
         // 経度差
-        var l = (lon - lon0) * Math.Cos(lat);
+        var l = lon - lon0;
 
         // 座標変換
         var x = M0 * (
@@ -80,7 +80,7 @@ public static class CoordinateConverter
         // Y is positive east of the central meridian and negative west of it; X is positive north
         // of the origin latitude.
         var y = M0 * (
-            N * l +
+            N * Math.Cos(lat) * l +
             N / 6 * Math.Pow(Math.Cos(lat), 3) * (1 - t * t + eta2) * Math.Pow(l, 3)
         );
 

@@ -101,7 +101,8 @@ namespace BaselineSolver.Services
         {
             var values = observations.Select(selector).ToList();
             var mean = values.Average();
-            var stdDev = CalculateStdDev(values, mean);
+            // The critical values are for the sample standard deviation (n − 1).
+            var stdDev = Math.Sqrt(values.Sum(v => Math.Pow(v - mean, 2)) / (values.Count - 1));
 
             // A component with no spread has nothing to test, and dividing by a near-zero
             // deviation would inflate the statistic.

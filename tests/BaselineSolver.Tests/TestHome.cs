@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
 
+// The services keep static state (the settings file, the loaded geoid parameters), so the tests
+// run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BaselineSolver.Tests
 {
     /// <summary>
