@@ -197,6 +197,36 @@ namespace BaselineSolver
             File.WriteAllText(Path.Combine(folder, "統合結果.csv"), CsvExportService.ExportMasterCsv(combined, average, outliers), Encoding.UTF8);
         }
 
+        /// <summary>
+        /// Prepares the network for adjustment (quality, selection, constraints), logs the steps,
+        /// warnings and diagnosis, and when it is ready runs the least-squares adjustment and logs
+        /// its result. Returns null when the network is not ready.
+        /// </summary>
+        public static AdjustmentResult AdjustNetwork(NetworkGraph graph, int fixedPointNo, Action<string> log)
+        {
+            var report = AdjustmentPreparationService.PrepareForAdjustment(graph, fixedPointNo);
+            report.PreparationSteps.ForEach(step => log("・" + step));
+            report.Warnings.ForEach(warning => log("⚠ " + warning));
+            if (report.AdjustedGraph != null)
+            {
+                var diagnostic = AdjustmentPreparationService.DiagnosePreparation(report);
+                diagnostic.Warnings.ForEach(warning => log("診断: " + warning));
+                diagnostic.Recommendations.ForEach(recommendation => log("推奨: " + recommendation));
+            }
+            if (!report.IsReadyForAdjustment)
+            {
+                log("網平均計算の準備ができていません");
+                return null;
+            }
+
+            var result = LeastSquaresAdjustment.Compute(report.AdjustedGraph, report.Constraints);
+            log($"σ0 = {result.SigmaUnit:F4} m, 自由度 = {result.DegreesOfFreedom}, 反復 = {result.Iterations}, 収束 = {(result.Converged ? "はい" : "いいえ")}");
+            foreach (var c in result.AdjustedCoordinates.Values.OrderBy(c => c.PointId))
+                log($"{c.PointName}: 緯度 {c.Lat:F9} 経度 {c.Lon:F9} 楕円体高 {c.Height:F4} m (補正 ΔX {c.DX:F4} ΔY {c.DY:F4} ΔZ {c.DZ:F4} m)");
+            log($"最大残差 {result.MaxResidual:F4} m, RMS残差 {result.RmsResidual:F4} m");
+            return result;
+        }
+
         private static void RunRnx2Rtkp(string confPath, string posPath, string roverObs, string baseObs, List<string> navFiles)
         {
             var psi = new ProcessStartInfo(OperatingSystem.IsWindows() ? "rnx2rtkp.exe" : "rnx2rtkp")

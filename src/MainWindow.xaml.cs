@@ -220,6 +220,47 @@ namespace BaselineSolver
             Log($"成果簿出力: {save.FileName}");
         }
 
+        /// <summary>
+        /// Asks for the fixed point among the selected session's results that have coordinates
+        /// (the builder numbers only those) and builds the network graph.
+        /// </summary>
+        private NetworkGraph BuildNetworkGraph()
+        {
+            var session = SelectedSession;
+            var results = session?.Results.Where(r => r.Lat != "-" && r.Lon != "-").ToList();
+            if (results == null || results.Count < 2)
+            {
+                MessageBox.Show("座標のある点が2点以上必要です", "網図", MessageBoxButton.OK, MessageBoxImage.Information);
+                return null;
+            }
+            var dialog = new Views.FixedPointSelectionDialog(results) { Owner = this };
+            if (dialog.ShowDialog() != true) return null;
+            return NetworkGraphBuilder.BuildFromAnalysisResults(results, session.PosFilePaths, dialog.SelectedPointNo);
+        }
+
+        private void BtnNetwork_Click(object sender, RoutedEventArgs e)
+        {
+            var graph = BuildNetworkGraph();
+            if (graph != null)
+                new Views.NetworkAnalysisWindow(graph) { Owner = this }.Show();
+        }
+
+        private void BtnAdjustment_Click(object sender, RoutedEventArgs e)
+        {
+            var graph = BuildNetworkGraph();
+            if (graph == null) return;
+            var fixedPoint = graph.Points.FirstOrDefault(p => p.IsFixed);
+            Log($"=== 網平均計算 (固定点: {fixedPoint?.Name}) ===");
+            try
+            {
+                AdjustNetwork(graph, fixedPoint?.Id ?? 0, Log);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "網平均計算", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
         private void CmbSession_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ResultGrid.ItemsSource = SelectedSession?.Results;

@@ -125,14 +125,14 @@ namespace BaselineSolver.Models
         /// </summary>
         public int CalculateIndependentBaselines()
         {
-            // 固定点以外の点数 - 1（ループがない場合）
+            // 固定点以外の点ごとに1本（全域木の辺の数）
             int unknownPoints = TotalPoints - FixedPoints;
             // This is a spanning-tree count over unknown points only and uses the stored
             // TotalPoints and FixedPoints, which must be set beforehand. For example, 10 points
-            // with 2 fixed give 7.
+            // with 2 fixed give 8.
             if (unknownPoints <= 0) return 0;
             
-            return unknownPoints - 1; // 木の辺の数
+            return unknownPoints; // 木の辺の数
         }
 
         /// <summary>

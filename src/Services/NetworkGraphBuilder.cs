@@ -137,13 +137,13 @@ namespace BaselineSolver.Services
                 DZ = dz,
                 Length = length,
                 FixRate = fixRate,
-                // 簡易的な共分散（固定値）
-                Sxx = 0.0005,
-                Syy = 0.0005,
-                Szz = 0.0008,
-                Sxy = -0.0003,
-                Sxz = -0.0003,
-                Syz = 0.0003
+                // 簡易的な共分散（固定値、FIX解相当の約1cm）
+                Sxx = 0.0001,
+                Syy = 0.0001,
+                Szz = 0.00016,
+                Sxy = -0.00006,
+                Sxz = -0.00006,
+                Syz = 0.00006
             };
         }
 
