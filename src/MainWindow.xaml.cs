@@ -261,6 +261,28 @@ namespace BaselineSolver
             }
         }
 
+        private async void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (await GeoidParameterDownloader.CheckAndDownloadParametersAsync(new Progress<string>(Log)))
+                GeoidCorrection.ReloadParameters();
+        }
+
+        private async void BtnDownloadParameters_Click(object sender, RoutedEventArgs e)
+        {
+            await GeoidParameterDownloader.ManualDownloadAsync();
+            GeoidCorrection.ReloadParameters();
+        }
+
+        private void BtnElevation_Click(object sender, RoutedEventArgs e)
+        {
+            var row = ResultGrid.SelectedItem as AnalysisResult;
+            var dialog = row != null && double.TryParse(row.Lat, out var lat) && double.TryParse(row.Lon, out var lon) && double.TryParse(row.Hgt, out var hgt)
+                ? new Views.ElevationCalculatorDialog(lat, lon, hgt)
+                : new Views.ElevationCalculatorDialog();
+            dialog.Owner = this;
+            dialog.ShowDialog();
+        }
+
         private void CmbSession_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ResultGrid.ItemsSource = SelectedSession?.Results;

@@ -144,13 +144,13 @@ namespace BaselineSolver.Services
                 progress?.Report("geoid.txt をダウンロード中...");
                 // Downloads run in sequence. If semidyna fails after geoid succeeds, the new
                 // geoid.txt stays on disk and ParametersExist still reports false.
-                if (!await DownloadFileAsync(GEOID_URL, GEOID_FILE_PATH, progress))
+                if (!await DownloadFileAsync(ParameterUrl(GEOID_URL), GEOID_FILE_PATH, progress))
                 {
                     throw new Exception("geoid.txt のダウンロードに失敗しました");
                 }
 
                 progress?.Report("semidyna.txt をダウンロード中...");
-                if (!await DownloadFileAsync(SEMIDYNA_URL, SEMIDYNA_FILE_PATH, progress))
+                if (!await DownloadFileAsync(ParameterUrl(SEMIDYNA_URL), SEMIDYNA_FILE_PATH, progress))
                 {
                     throw new Exception("semidyna.txt のダウンロードに失敗しました");
                 }
@@ -163,6 +163,16 @@ namespace BaselineSolver.Services
                 progress?.Report($"エラー: {ex.Message}");
                 return false;
             }
+        }
+
+        /// <summary>
+        /// The built-in URL, or the same file name under BASELINESOLVER_PARAMS_URL when that
+        /// environment variable is set (for example a local server of stubs/geoid-params).
+        /// </summary>
+        private static string ParameterUrl(string builtInUrl)
+        {
+            var baseUrl = Environment.GetEnvironmentVariable("BASELINESOLVER_PARAMS_URL");
+            return string.IsNullOrEmpty(baseUrl) ? builtInUrl : baseUrl.TrimEnd('/') + builtInUrl.Substring(builtInUrl.LastIndexOf('/'));
         }
 
         /// <summary>
