@@ -32,7 +32,6 @@ namespace BaselineSolver
 {
     public partial class MainWindow : Window
     {
-        private AppState _state = AppState.NotConfigured;
         private List<string> _sessionDirs = new List<string>();
         private List<SessionResult> _sessions = new List<SessionResult>();
         private MultiSessionResult _combined;
@@ -47,7 +46,6 @@ namespace BaselineSolver
 
         private void SetState(AppState state)
         {
-            _state = state;
             TxtStatus.Text = $"状態: {state}";
         }
 
@@ -107,6 +105,7 @@ namespace BaselineSolver
             BtnRun.IsEnabled = false;
             Action<string> log = message => Dispatcher.Invoke(() => Log(message));
             var dirs = _sessionDirs;
+            _average = null;
             _sessions = await Task.Run(() => dirs.Select((dir, i) => AnalyzeSession(i + 1, dir, settings, log)).ToList());
             foreach (var session in _sessions)
             {
