@@ -22,6 +22,7 @@ namespace BaselineSolver.Tests
             Directory.CreateDirectory(Path.Combine(Root, ".local", "share"));
             Environment.SetEnvironmentVariable("HOME", Root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
         }
 
         /// <summary>A new empty folder under the temporary home.</summary>
