@@ -119,10 +119,14 @@ namespace BaselineSolver
                     log?.Invoke($"[{session.SessionName}] rnx2rtkp: {Path.GetFileName(rover)}");
                     RunRnx2Rtkp(confPath, posPath, rover, baseObs, navFiles);
 
-                    var records = File.Exists(posPath) ? ReadPosFile(posPath) : new List<PosRecord>();
+                    var records = new List<PosRecord>();
+                    if (File.Exists(posPath))
+                    {
+                        records = ReadPosFile(posPath);
+                        session.PosFilePaths[pointName] = posPath;
+                    }
                     var result = CreateAnalysisResult(pointName, records);
                     session.Results.Add(result);
-                    if (File.Exists(posPath)) session.PosFilePaths[pointName] = posPath;
                     log?.Invoke($"[{session.SessionName}] {pointName}: {result.Status} (FIX率 {result.FixRate}%)");
                 }
 

@@ -75,6 +75,28 @@ namespace BaselineSolver.Tests
         }
 
         [Fact]
+        public void AnalysisResult_AveragesFilteredFixEpochsElseFloatEpochs()
+        {
+            var start = new DateTime(2024, 1, 1);
+            var fixWithJump = Enumerable.Range(0, 10).Select(i => new MainWindow.PosRecord
+            {
+                Time = start.AddSeconds(i), Lat = 35.68, Lon = 139.76, Hgt = i == 5 ? 51.0 : 50.0, Q = 1, Ratio = 999.9
+            }).ToList();
+            var jumped = MainWindow.CreateAnalysisResult("P1", fixWithJump);
+            Assert.Equal("Fix", jumped.Status);
+            Assert.Equal(50.0, double.Parse(jumped.Hgt), 4);
+
+            var lowRatioFix = Enumerable.Range(0, 5).Select(i => new MainWindow.PosRecord
+            {
+                Time = start.AddSeconds(i), Lat = 35.68, Lon = 139.76, Hgt = i < 3 ? 50.0 : 52.0, Q = i < 3 ? 1 : 2, Ratio = 2.0
+            }).ToList();
+            var floating = MainWindow.CreateAnalysisResult("P2", lowRatioFix);
+            Assert.Equal("Float", floating.Status);
+            Assert.Equal("60.0", floating.FixRate);
+            Assert.Equal(52.0, double.Parse(floating.Hgt), 4);
+        }
+
+        [Fact]
         public void ValidateForExecution_RequiresAutoExactlyForRtcmAndVrs()
         {
             Rnx2RtkpSettingsService.ValidateForExecution(new Rnx2RtkpSettings { BaseStationType = BaseStationType.VRS, BasePosType = BasePosType.Auto });
