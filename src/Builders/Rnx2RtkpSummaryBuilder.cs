@@ -114,7 +114,7 @@ namespace BaselineSolver.Builders
                 1 => "DGPS",
                 2 => "相対測位（移動）",
                 3 => "相対測位（固定）",
-                5 => "PPP",
+                6 or 7 or 8 => "PPP",
                 _ => $"Unknown({v})"
             };
 
@@ -123,6 +123,7 @@ namespace BaselineSolver.Builders
             {
                 0 => "OFF",
                 1 => "Continuous",
+                2 => "Instantaneous",
                 3 => "Fix and Hold",
                 _ => $"Unknown({v})"
             };
@@ -135,7 +136,7 @@ namespace BaselineSolver.Builders
             {
                 1 => "Broadcast",
                 2 => "SBAS",
-                3 => "IONEX",
+                3 => "Dual-frequency",
                 4 => "TEC",
                 _ => $"Unknown({v})"
             };
@@ -145,7 +146,7 @@ namespace BaselineSolver.Builders
             {
                 1 => "Saastamoinen",
                 2 => "SBAS",
-                3 => "GPT2",
+                3 => "Estimate ZTD",
                 _ => $"Unknown({v})"
             };
     }

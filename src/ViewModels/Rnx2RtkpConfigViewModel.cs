@@ -130,7 +130,7 @@ namespace BaselineSolver.ViewModels
                 1 => "dgps",
                 2 => "kinematic",
                 3 => "static",
-                5 => "ppp-kinematic",
+                6 => "ppp-kinematic",
                 _ => "static"
             };
             set
@@ -271,7 +271,7 @@ namespace BaselineSolver.ViewModels
             {
                 1 => "brdc",
                 2 => "sbas",
-                3 => "ionex",
+                3 => "dual-freq",
                 4 => "tec",
                 _ => "brdc"
             };
@@ -290,7 +290,7 @@ namespace BaselineSolver.ViewModels
             {
                 1 => "saas",
                 2 => "sbas",
-                3 => "gpt2",
+                3 => "est-ztd",
                 _ => "saas"
             };
             set
@@ -509,7 +509,7 @@ namespace BaselineSolver.ViewModels
             "dgps" => 1,
             "kinematic" => 2,
             "static" => 3,
-            "ppp-kinematic" => 5,
+            "ppp-kinematic" => 6,
             _ => 3
         };
 
@@ -525,7 +525,7 @@ namespace BaselineSolver.ViewModels
         {
             "brdc" => 1,
             "sbas" => 2,
-            "ionex" => 3,
+            "dual-freq" => 3,
             "tec" => 4,
             _ => 1
         };
@@ -534,7 +534,7 @@ namespace BaselineSolver.ViewModels
         {
             "saas" => 1,
             "sbas" => 2,
-            "gpt2" => 3,
+            "est-ztd" => 3,
             _ => 1
         };
 

@@ -102,6 +102,8 @@ namespace BaselineSolver.Tests
             Rnx2RtkpSettingsService.ValidateForExecution(new Rnx2RtkpSettings { BaseStationType = BaseStationType.VRS, BasePosType = BasePosType.Auto });
             Assert.Throws<InvalidOperationException>(() =>
                 Rnx2RtkpSettingsService.ValidateForExecution(new Rnx2RtkpSettings { BaseStationType = BaseStationType.Fixed, BasePosType = BasePosType.Auto }));
+            Assert.Throws<InvalidOperationException>(() =>
+                Rnx2RtkpSettingsService.ValidateForExecution(new Rnx2RtkpSettings { BaseStationType = BaseStationType.VRS, BasePosType = BasePosType.LLH }));
         }
     }
 }

@@ -1,3 +1,4 @@
+using BaselineSolver.Builders;
 using BaselineSolver.Enums;
 using BaselineSolver.Models;
 using BaselineSolver.Services;
@@ -24,7 +25,9 @@ namespace BaselineSolver.Tests
                 BaseObsPath = "/data/base.24o",
                 ElMask = 12.5,
                 NavSys = NavSysFlags.GPS | NavSysFlags.QZS,
+                PosMode = 6,
                 ArMode = 3,
+                IonoOpt = 3,
                 TropOpt = 3
             });
 
@@ -37,9 +40,20 @@ namespace BaselineSolver.Tests
             Assert.True(vm.UseQZS);
             Assert.False(vm.UseGLO);
             Assert.Equal("fix-and-hold", vm.ArMode);
-            Assert.Equal("gpt2", vm.TropOpt);
+            Assert.Equal("ppp-kinematic", vm.PosMode);
+            Assert.Equal("dual-freq", vm.IonoOpt);
+            Assert.Equal("est-ztd", vm.TropOpt);
             Assert.True(vm.IsBasePosTypeEnabled);
             Assert.Contains("Fix and Hold", vm.TxtRnxSummary);
+            Assert.Contains("モード    : PPP", vm.TxtRnxSummary);
+            Assert.Contains("Dual-frequency", vm.TxtRnxSummary);
+            Assert.Contains("Estimate ZTD", vm.TxtRnxSummary);
+            Assert.Contains("Instantaneous", Rnx2RtkpSummaryBuilder.Build(new Rnx2RtkpSettings { ArMode = 2 }));
+            Assert.Contains("Unknown(5)", Rnx2RtkpSummaryBuilder.Build(new Rnx2RtkpSettings { PosMode = 5 }));
+
+            vm.PosMode = "static";
+            vm.PosMode = "ppp-kinematic";
+            Assert.Contains("pos1-posmode     =6", Rnx2RtkpConfBuilder.Build(vm.Settings));
         }
 
         [Fact]
