@@ -132,16 +132,20 @@ public static class CoordinateConverter
         // 簡易判定（実際の実装ではより精密な判定が必要）
         if (latitude < 28)
         {
-            if (longitude < 125) return 16;         // ⅩⅥ系
-            if (longitude < 128.5) return 15;       // ⅩⅤ系
-            return 17; // ⅩⅦ系
+            if (longitude < 126) return 16;         // ⅩⅥ系
+            if (longitude < 128.3) return 15;       // ⅩⅤ系
+            if (longitude < 130.3) return 1;        // Ⅰ系（奄美群島）
+            if (longitude < 134) return 17;         // ⅩⅦ系
+            if (longitude < 140.5) return 18;       // ⅩⅧ系
+            if (longitude < 143) return 14;         // ⅩⅣ系
+            return 19; // ⅩⅨ系
         }
 
         if (latitude < 30)
         {
             if (longitude > 150) return 19;         // ⅩⅨ系
-            if (longitude > 140) return 18;         // ⅩⅧ系
-            return 14; // ⅩⅣ系
+            if (longitude > 140) return 9;          // Ⅸ系（伊豆諸島）
+            return 1; // Ⅰ系（奄美群島・トカラ列島）
         }
 
         if (longitude < 132)
@@ -152,7 +156,7 @@ public static class CoordinateConverter
 
         if (longitude < 135)
         {
-            if (latitude < 35) return 4;            // Ⅳ系
+            if (latitude < (longitude < 133 ? 34.1 : 34.4)) return 4;   // Ⅳ系
             if (longitude < 133) return 3;          // Ⅲ系
             return 5; // Ⅴ系
         }
@@ -160,10 +164,10 @@ public static class CoordinateConverter
         if (longitude < 137) return 6;              // Ⅵ系
         if (longitude < 138.5) return 7;            // Ⅶ系
         if (longitude < 139.5) return 8;            // Ⅷ系
-        if (longitude < 141) return 9;              // Ⅸ系
-        // From 141°E eastward, anything south of 42°N is zone 10. Only points at 42°N or higher
-        // fall through to the Hokkaido zones 11–13.
-        if (latitude < 42) return 10;               // Ⅹ系
+        // From 139.5°E eastward, points south of 37.9°N are zone 9 and points south of 41.6°N
+        // (Tohoku) zone 10. Only points at 41.6°N or higher fall through to the Hokkaido zones 11–13.
+        if (latitude < 37.9) return 9;              // Ⅸ系
+        if (latitude < 41.6) return 10;             // Ⅹ系
         if (longitude < 141.5) return 11;           // ⅩⅠ系
         if (longitude < 143.5) return 12;           // ⅩⅡ系
 
@@ -192,9 +196,9 @@ public static class CoordinateConverter
             13 => "ⅩⅢ系（北海道 道東）",
             14 => "ⅩⅣ系（小笠原諸島）",
             15 => "ⅩⅤ系（沖縄本島）",
-            16 => "ⅩⅥ系（大東島）",
-            17 => "ⅩⅦ系（石垣島・西表島）",
-            18 => "ⅩⅧ系（硫黄島）",
+            16 => "ⅩⅥ系（石垣島・西表島）",
+            17 => "ⅩⅦ系（大東島）",
+            18 => "ⅩⅧ系（沖ノ鳥島）",
             19 => "ⅩⅨ系（南鳥島）",
             _ => $"{zoneNumber}系"
         };

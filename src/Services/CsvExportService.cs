@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -35,15 +36,16 @@ namespace BaselineSolver.Services
 
                 // Latitude and longitude use 9 decimals, which is on the order of 0.1 mm. Angular
                 // deviations use exponential format because their values in degrees are tiny.
-                sb.AppendLine($"{EscapeCsv(result.PointName)},{result.TotalSessionCount},{result.ValidSessionCount}," +
+                // Numbers always use a dot, so a decimal comma never splits a field.
+                sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"{EscapeCsv(result.PointName)},{result.TotalSessionCount},{result.ValidSessionCount}," +
                              $"{result.MeanLat:F9},{result.MeanLon:F9},{result.MeanHeight:F4}," +
-                             $"{(geoidHeight.HasValue ? geoidHeight.Value.ToString("F3") : "-")}," +
-                             $"{(elevation.HasValue ? elevation.Value.ToString("F3") : "-")}," +
+                             $"{(geoidHeight.HasValue ? geoidHeight.Value.ToString("F3", CultureInfo.InvariantCulture) : "-")}," +
+                             $"{(elevation.HasValue ? elevation.Value.ToString("F3", CultureInfo.InvariantCulture) : "-")}," +
                              $"{result.StdDevLat:E6},{result.StdDevLon:E6},{result.StdDevHeight:F6}," +
                              $"{result.StdErrorLat:E6},{result.StdErrorLon:E6},{result.StdErrorHeight:F6}," +
                              $"{result.ConfidenceIntervalLat:E6},{result.ConfidenceIntervalLon:E6},{result.ConfidenceIntervalHeight:F6}," +
                              $"{result.HorizontalPrecision:F2},{result.VerticalPrecision:F2}," +
-                             $"{GetQualityGradeString(result.QualityGrade)}");
+                             $"{GetQualityGradeString(result.QualityGrade)}"));
             }
 
             return sb.ToString();
@@ -74,7 +76,7 @@ namespace BaselineSolver.Services
                         : "";
 
                     sb.AppendLine($"{session.SessionNo},{EscapeCsv(result.FileName)}," +
-                                 $"{result.Lat},{result.Lon},{result.Hgt}," +
+                                 $"{EscapeCsv(result.Lat)},{EscapeCsv(result.Lon)},{EscapeCsv(result.Hgt)}," +
                                  $"{result.Status},{EscapeCsv($"Fix率:{result.FixRate}%")}");
                 }
             }
@@ -130,11 +132,11 @@ namespace BaselineSolver.Services
 
                 // The statistics file prints only the elevation, not the geoid height, even though
                 // the geoid height is computed above.
-                sb.AppendLine($"{EscapeCsv(pointName)},{stats.TotalObservationCount}," +
+                sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"{EscapeCsv(pointName)},{stats.TotalObservationCount}," +
                              $"{meanLat:F9},{meanLon:F9},{meanHgt:F4}," +
-                             $"{(elevation.HasValue ? elevation.Value.ToString("F3") : "-")}," +
+                             $"{(elevation.HasValue ? elevation.Value.ToString("F3", CultureInfo.InvariantCulture) : "-")}," +
                              $"{rangeLatMeters:F3},{rangeLonMeters:F3},{rangeHgt:F3}," +
-                             $"{rmsLat:F2},{rmsLon:F2},{rmsHgt:F2}");
+                             $"{rmsLat:F2},{rmsLon:F2},{rmsHgt:F2}"));
             }
 
             return sb.ToString();
@@ -173,9 +175,9 @@ namespace BaselineSolver.Services
                     // 外れ値がある場合
                     foreach (var outlier in reportObj.DetectedOutliers.OrderBy(o => o.SessionNo))
                     {
-                        sb.AppendLine($"{EscapeCsv(pointName)},{reportObj.TotalObservations},{reportObj.OutlierCount}," +
+                        sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"{EscapeCsv(pointName)},{reportObj.TotalObservations},{reportObj.OutlierCount}," +
                                      $"{outlierPercentage:F1},{outlier.SessionNo},{GetOutlierTypeString(outlier.Type)}," +
-                                     $"{EscapeCsv(outlier.Reason)}");
+                                     $"{EscapeCsv(outlier.Reason)}"));
                     }
                 }
             }
@@ -203,8 +205,8 @@ namespace BaselineSolver.Services
             sb.AppendLine($"出力日時,{DateTime.Now:yyyy-MM-dd HH:mm:ss}");
             sb.AppendLine($"総セッション数,{multiSessionResult.Sessions.Count}");
             sb.AppendLine($"総観測点数,{averageResult.TotalPoints}");
-            sb.AppendLine($"平均水平精度(mm),{averageResult.AverageHorizontalPrecision:F2}");
-            sb.AppendLine($"平均垂直精度(mm),{averageResult.AverageVerticalPrecision:F2}");
+            sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"平均水平精度(mm),{averageResult.AverageHorizontalPrecision:F2}"));
+            sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"平均垂直精度(mm),{averageResult.AverageVerticalPrecision:F2}"));
             sb.AppendLine();
 
             // 集計情報
@@ -232,11 +234,11 @@ namespace BaselineSolver.Services
                 double? geoidHeight = GeoidCorrection.CalculateGeoidHeight(result.MeanLat, result.MeanLon);
                 double? elevation = geoidHeight.HasValue ? result.MeanHeight - geoidHeight.Value : null;
 
-                sb.AppendLine($"{EscapeCsv(result.PointName)},{result.TotalSessionCount}," +
+                sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"{EscapeCsv(result.PointName)},{result.TotalSessionCount}," +
                              $"{result.MeanLat:F9},{result.MeanLon:F9},{result.MeanHeight:F4}," +
-                             $"{(elevation.HasValue ? elevation.Value.ToString("F3") : "-")}," +
+                             $"{(elevation.HasValue ? elevation.Value.ToString("F3", CultureInfo.InvariantCulture) : "-")}," +
                              $"{result.HorizontalPrecision:F2},{result.VerticalPrecision:F2}," +
-                             $"{GetQualityGradeString(result.QualityGrade)},{outlierCount}");
+                             $"{GetQualityGradeString(result.QualityGrade)},{outlierCount}"));
             }
 
             return sb.ToString();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Encodings.Web;
@@ -333,7 +334,7 @@ namespace BaselineSolver.Services
 
         // 地図を初期化
         var map = L.map('map', {{
-            center: [{centerLat}, {centerLon}],
+            center: [{centerLat.ToString(CultureInfo.InvariantCulture)}, {centerLon.ToString(CultureInfo.InvariantCulture)}],
             zoom: 16,
             layers: [gsiStdMap]
         }});
@@ -512,7 +513,7 @@ namespace BaselineSolver.Services
 
         // 地図を初期化
         var map = L.map('map', {{
-            center: [{centerLat}, {centerLon}],
+            center: [{centerLat.ToString(CultureInfo.InvariantCulture)}, {centerLon.ToString(CultureInfo.InvariantCulture)}],
             zoom: 16,
             layers: [gsiStdMap]
         }});

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 
@@ -80,10 +81,8 @@ namespace BaselineSolver.Services
                         if (parts.Length >= 2)
                         {
                             meshcodesList.Add(parts[0]);
-                            // double.Parse uses the current culture. Under a locale with a comma
-                            // decimal separator, a value like "36.123" parses differently or
-                            // throws.
-                            heightsList.Add(double.Parse(parts[1]));
+                            // The files use a dot as the decimal separator whatever the user's locale.
+                            heightsList.Add(double.Parse(parts[1], CultureInfo.InvariantCulture));
                         }
                     }
                 }
@@ -113,9 +112,9 @@ namespace BaselineSolver.Services
                         if (parts.Length >= 4)
                         {
                             meshcodesList.Add(parts[0]);
-                            bList.Add(double.Parse(parts[1]));
-                            lList.Add(double.Parse(parts[2]));
-                            hList.Add(double.Parse(parts[3]));
+                            bList.Add(double.Parse(parts[1], CultureInfo.InvariantCulture));
+                            lList.Add(double.Parse(parts[2], CultureInfo.InvariantCulture));
+                            hList.Add(double.Parse(parts[3], CultureInfo.InvariantCulture));
                         }
                     }
                 }

@@ -106,8 +106,7 @@ namespace BaselineSolver.Services
 
                 // ダウンロード実行
                 progress?.Report("パラメータファイルをダウンロード中...");
-                // This returns false without showing a dialog. Only exceptions that escape reach
-                // the error box below.
+                // This returns false without showing a dialog, so a failure is reported here.
                 bool success = await DownloadAllParametersAsync(progress);
 
                 if (success)
@@ -117,6 +116,15 @@ namespace BaselineSolver.Services
                         "ダウンロード完了",
                         MessageBoxButton.OK,
                         MessageBoxImage.Information
+                    );
+                }
+                else
+                {
+                    MessageBox.Show(
+                        "パラメータファイルのダウンロードに失敗しました。",
+                        "エラー",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Error
                     );
                 }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -217,8 +218,8 @@ namespace BaselineSolver.Services
             // clampToGround: 地表面に配置
             sb.AppendLine("          <altitudeMode>clampToGround</altitudeMode>");
             // KML coordinate order is longitude then latitude, and no altitude is written because
-            // the point is clamped to the ground.
-            sb.AppendLine($"          <coordinates>{point.MeanLon:F9},{point.MeanLat:F9}</coordinates>");
+            // the point is clamped to the ground. KML numbers always use a dot.
+            sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"          <coordinates>{point.MeanLon:F9},{point.MeanLat:F9}</coordinates>"));
             sb.AppendLine("        </Point>");
             sb.AppendLine("      </Placemark>");
         }
@@ -254,7 +255,7 @@ namespace BaselineSolver.Services
                 sb.AppendLine("      <Point>");
                 // clampToGround: 地表面に配置
                 sb.AppendLine("        <altitudeMode>clampToGround</altitudeMode>");
-                sb.AppendLine($"        <coordinates>{centerLon:F9},{centerLat:F9}</coordinates>");
+                sb.AppendLine(string.Create(CultureInfo.InvariantCulture, $"        <coordinates>{centerLon:F9},{centerLat:F9}</coordinates>"));
                 sb.AppendLine("      </Point>");
             }
 

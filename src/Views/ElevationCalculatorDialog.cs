@@ -16,6 +16,7 @@ namespace BaselineSolver.Views
     {
         private double? calculatedElevation;
         private double? calculatedGeoidHeight;
+        private string calculatedInputs;
 
         public ElevationCalculatorDialog()
         {
@@ -132,6 +133,11 @@ namespace BaselineSolver.Views
                 // Example: 45.000 - 36.500 - 1.500 = 7.000 m. A non-zero antenna height is
                 // subtracted on top of the geoid height.
                 TxtFormula.Text = $"{ellipsoidHeight:F3} - {calculatedGeoidHeight.Value:F3} - {antennaHeight:F3} = {calculatedElevation.Value:F3} m";
+                // コピー用に計算に使った入力値を保持（計算後に入力欄を編集しても結果と食い違わない）
+                calculatedInputs = $"緯度：{TxtLatitude.Text}°\n" +
+                                   $"経度：{TxtLongitude.Text}°\n" +
+                                   $"楕円体高：{TxtEllipsoidHeight.Text} m\n" +
+                                   $"アンテナ高：{TxtAntennaHeight.Text} m\n";
                 
                 // コピーボタンを有効化
                 BtnCopyResult.IsEnabled = true;
@@ -165,13 +171,9 @@ namespace BaselineSolver.Views
 
             try
             {
-                // The coordinates are copied as the text currently in the boxes, which may have
-                // been edited since the last calculation, while the heights come from the stored
-                // results.
-                string result = $"緯度：{TxtLatitude.Text}°\n" +
-                               $"経度：{TxtLongitude.Text}°\n" +
-                               $"楕円体高：{TxtEllipsoidHeight.Text} m\n" +
-                               $"アンテナ高：{TxtAntennaHeight.Text} m\n" +
+                // The inputs are copied as they were at the last successful calculation, so they
+                // match the stored heights even if the boxes have been edited since.
+                string result = calculatedInputs +
                                $"───────────────\n" +
                                $"ジオイド高：{calculatedGeoidHeight.Value:F3} m\n" +
                                $"標高：{calculatedElevation.Value:F3} m";

@@ -76,7 +76,20 @@ namespace BaselineSolver.Tests
             var (combined, outliers, average) = MainWindow.CombineSessions(TwoPointSessions());
             var folder = TestHome.NewFolder();
 
-            MainWindow.WriteCsvFiles(folder, combined, average, outliers);
+            // The files are written under a locale whose decimal separator is a comma.
+            string kml;
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                MainWindow.WriteCsvFiles(folder, combined, average, outliers);
+                kml = KmlExportService.GenerateKml(average);
+                GeoJsonExportService.SaveGeoJsonWithHtml(average, folder, "test");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             var files = new Dictionary<string, string>
             {
                 ["平均計算結果.csv"] = "観測点名,セッション数,有効データ数,",
@@ -90,21 +103,22 @@ namespace BaselineSolver.Tests
                 Assert.StartsWith(header, lines[0]);
                 Assert.Equal(name == "セッション詳細.csv" ? 6 : 2, lines.Length - 1);
                 Assert.StartsWith("A,", lines[1].Substring(name == "セッション詳細.csv" ? 2 : 0));
+                if (name != "セッション詳細.csv")
+                    Assert.Equal(lines[0].Split(',').Length, lines[1].Split(',').Length);
             }
             var master = File.ReadAllText(Path.Combine(folder, "統合結果.csv"));
             Assert.Contains("総観測点数,2", master);
 
-            var kml = KmlExportService.GenerateKml(average);
-            Assert.Contains($"<coordinates>{average.Points[0].MeanLon:F9},{average.Points[0].MeanLat:F9}", kml);
+            Assert.Contains(FormattableString.Invariant($"<coordinates>{average.Points[0].MeanLon:F9},{average.Points[0].MeanLat:F9}"), kml);
             Assert.Contains("<name>B</name>", kml);
             var kmzPath = Path.Combine(folder, "result.kmz");
             KmlExportService.SaveAsKmz(kml, kmzPath);
             using (var zip = ZipFile.OpenRead(kmzPath))
                 Assert.Equal("doc.kml", Assert.Single(zip.Entries).FullName);
 
-            GeoJsonExportService.SaveGeoJsonWithHtml(average, folder, "test");
             var geoJsonPath = Assert.Single(Directory.GetFiles(folder, "test_*.geojson"));
-            Assert.True(File.Exists(geoJsonPath.Replace(".geojson", "_map.html")));
+            var html = File.ReadAllText(geoJsonPath.Replace(".geojson", "_map.html"));
+            Assert.Contains(FormattableString.Invariant($"center: [{average.Points.Average(p => p.MeanLat)}, {average.Points.Average(p => p.MeanLon)}]"), html);
             using var doc = JsonDocument.Parse(File.ReadAllText(geoJsonPath));
             var features = doc.RootElement.GetProperty("features").EnumerateArray().ToList();
             Assert.Equal(2, features.Count);
@@ -122,6 +136,24 @@ namespace BaselineSolver.Tests
             var (px, py) = CoordinateConverter.ConvertToPlaneRectangular(lat, lon, 9);
             Assert.Equal(x, px, 0.001);
             Assert.Equal(y, py, 0.001);
+        }
+
+        [Fact]
+        public void ZoneEstimate_FollowsThePlaneRectangularZones()
+        {
+            Assert.Equal(9, CoordinateConverter.EstimateZoneNumber(35.68, 139.77));   // 東京
+            Assert.Equal(10, CoordinateConverter.EstimateZoneNumber(39.72, 140.10));  // 秋田
+            Assert.Equal(10, CoordinateConverter.EstimateZoneNumber(38.27, 140.87));  // 仙台
+            Assert.Equal(11, CoordinateConverter.EstimateZoneNumber(41.77, 140.73));  // 函館
+            Assert.Equal(3, CoordinateConverter.EstimateZoneNumber(34.39, 132.46));   // 広島
+            Assert.Equal(4, CoordinateConverter.EstimateZoneNumber(34.34, 134.05));   // 高松
+            Assert.Equal(5, CoordinateConverter.EstimateZoneNumber(34.66, 133.92));   // 岡山
+            Assert.Equal(16, CoordinateConverter.EstimateZoneNumber(24.34, 124.16));  // 石垣
+            Assert.Equal(1, CoordinateConverter.EstimateZoneNumber(28.38, 129.49));   // 奄美
+            Assert.Equal(14, CoordinateConverter.EstimateZoneNumber(27.07, 142.20));  // 父島
+            Assert.Equal(18, CoordinateConverter.EstimateZoneNumber(20.42, 136.08));  // 沖ノ鳥島
+            Assert.Contains("石垣", CoordinateConverter.GetZoneName(16));
+            Assert.Contains("大東", CoordinateConverter.GetZoneName(17));
         }
 
         [Fact]

@@ -81,7 +81,11 @@ namespace BaselineSolver.Tests
         public async Task GeoidHeight_IsBilinearInsideTheGridAndNullOutside()
         {
             Assert.True(await DownloadFromStandIn());
-            Assert.True(GeoidCorrection.ReloadParameters());
+            // The files use a dot whatever the locale, so they are read under a decimal-comma one.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            try { Assert.True(GeoidCorrection.ReloadParameters()); }
+            finally { CultureInfo.CurrentCulture = culture; }
 
             // 35°41′20″ N, 139°46′50″ E: one third up and two ninths across its cell.
             double lat = 35 + 41 / 60.0 + 20 / 3600.0, lon = 139 + 46 / 60.0 + 50 / 3600.0;
