@@ -200,19 +200,19 @@ namespace BaselineSolver.Models
         private List<MovingStatistics> CalculateMovingStatistics(List<PositionDataPoint> data)
         {
             var stats = new List<MovingStatistics>();
-            // Integer division, so the window spans 2*halfWindow+1 points. For example,
-            // MovingAverageWindow 5 and 4 both give halfWindow 2, which is 5 points.
+            // Integer division, so the window spans the 2*halfWindow points around the point. For
+            // example, MovingAverageWindow 5 and 4 both give halfWindow 2, which is 4 points.
             int halfWindow = _settings.MovingAverageWindow / 2;
 
             for (int i = 0; i < data.Count; i++)
             {
                 // Windows are clamped at the ends rather than padded. With halfWindow 2, point 0
-                // uses points 0..2, which is 3 values, so edge statistics come from fewer samples.
+                // uses points 1..2, which is 2 values, so edge statistics come from fewer samples.
                 int start = Math.Max(0, i - halfWindow);
                 int end = Math.Min(data.Count - 1, i + halfWindow);
-                // The window includes the point under test, so a large outlier also inflates its
-                // own mean and standard deviation.
-                var window = data.Skip(start).Take(end - start + 1).ToList();
+                // The point under test is left out of its own window, so an outlier does not
+                // inflate the mean and standard deviation it is compared with.
+                var window = data.Skip(start).Take(end - start + 1).Where((p, k) => start + k != i).ToList();
 
                 var stat = new MovingStatistics
                 {

@@ -147,9 +147,14 @@ namespace BaselineSolver.Services
             foreach (var result in results)
             {
                 // This is filled in only after every baseline has been analyzed, so
-                // DetectAbnormality never sees it. STANDARDIZED_RESIDUAL_THRESHOLD is not applied
-                // to it here.
+                // DetectAbnormality never sees it; the threshold is applied here instead.
                 result.StandardizedResidual = (result.ResidualNorm - meanResidual) / stdDev;
+                if (result.StandardizedResidual > STANDARDIZED_RESIDUAL_THRESHOLD)
+                {
+                    result.IsAbnormal = true;
+                    result.QualityLevel = QualityLevel.Abnormal;
+                    result.AbnormalReasons.Add($"標準化残差が大きい ({result.StandardizedResidual:F2} > {STANDARDIZED_RESIDUAL_THRESHOLD})");
+                }
             }
         }
 

@@ -281,9 +281,9 @@ namespace BaselineSolver.Services
         /// </summary>
         private static bool WillFormLoop(List<Baseline> existing, Baseline newBaseline)
         {
-            // The size is fixed at 1000, so a point id of 1000 or higher would fall outside the
-            // structure. The fixed-point merging done in BuildMSTByQuality is not repeated here.
-            var unionFind = new UnionFind(1000);
+            // Sized from the largest point id, as in BuildMSTByQuality. The fixed-point merging done
+            // there is not repeated here.
+            var unionFind = new UnionFind(existing.Append(newBaseline).Max(b => Math.Max(b.FromPointId, b.ToPointId)) + 1);
             foreach (var baseline in existing)
             {
                 // The union-find is rebuilt from all existing baselines on every call, so the cost

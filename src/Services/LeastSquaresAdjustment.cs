@@ -347,6 +347,10 @@ namespace BaselineSolver.Services
                     for (int k = 0; k < j; k++)
                         sum += L[i][k] * L[j][k];
 
+                    // A pivot of (nearly) zero means the normal matrix is singular: some point is
+                    // not tied to a fixed point, so its coordinates cannot be determined.
+                    if (i == j && A[i][i] - sum <= 1e-10)
+                        throw new Exception("正規方程式が特異です（固定点に結合されていない点があります）");
                     if (i == j)
                         L[i][j] = Math.Sqrt(Math.Max(0.0, A[i][i] - sum));
                     else

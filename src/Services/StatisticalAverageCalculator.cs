@@ -144,12 +144,13 @@ namespace BaselineSolver.Services
             }
 
             // 平均精度を計算
-            if (result.Points.Any())
+            // Points with fewer than two valid sessions have no measured spread (0 mm), so they are
+            // left out of the averages.
+            var measuredPoints = result.Points.Where(p => p.ValidSessionCount > 1).ToList();
+            if (measuredPoints.Any())
             {
-                // The averages include every point, including ones with no valid data, which
-                // contribute 0 mm. This can lower the overall figure.
-                result.AverageHorizontalPrecision = result.Points.Average(p => p.HorizontalPrecision);
-                result.AverageVerticalPrecision = result.Points.Average(p => p.VerticalPrecision);
+                result.AverageHorizontalPrecision = measuredPoints.Average(p => p.HorizontalPrecision);
+                result.AverageVerticalPrecision = measuredPoints.Average(p => p.VerticalPrecision);
             }
 
             return result;

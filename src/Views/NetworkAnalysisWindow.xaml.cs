@@ -71,7 +71,7 @@ namespace BaselineSolver.Views
                     Id = id++,
                     PointCount = loop.PointIds.Count,
                     ClosureErrorTotal = loop.ClosureErrorTotal,
-                    RelativeErrorText = $"1/{(int)(1 / loop.RelativeError):N0}",
+                    RelativeErrorText = $"1/{1 / loop.RelativeError:N0}",
                     StatusText = loop.IsAcceptable ? "✓" : "✗",
                     StatusColor = loop.IsAcceptable ? Brushes.Green : Brushes.Red,
                     OriginalLoop = loop
@@ -232,7 +232,7 @@ namespace BaselineSolver.Views
             LoopDetailPanel.Children.Add(new TextBlock
             {
                 Text = $"ループ長: {loop.TotalLength:F2} m\n" +
-                       $"相対誤差: 1/{(int)(1/loop.RelativeError):N0}\n" +
+                       $"相対誤差: 1/{1 / loop.RelativeError:N0}\n" +
                        $"判定: {(loop.IsAcceptable ? "✓ 許容範囲内" : "✗ 許容範囲外")}",
                 Foreground = loop.IsAcceptable ? Brushes.Green : Brushes.Red,
                 FontWeight = FontWeights.Bold

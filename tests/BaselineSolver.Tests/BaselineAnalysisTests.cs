@@ -86,6 +86,13 @@ namespace BaselineSolver.Tests
             Assert.Equal("Fix", jumped.Status);
             Assert.Equal(50.0, double.Parse(jumped.Hgt), 4);
 
+            // A 3 cm spike, below the jump threshold, is left out by the 3σ filter.
+            var fixWithSpike = Enumerable.Range(0, 10).Select(i => new MainWindow.PosRecord
+            {
+                Time = start.AddSeconds(i), Lat = 35.68, Lon = 139.76, Hgt = i == 5 ? 50.03 : i % 2 == 0 ? 50.0 : 50.002, Q = 1, Ratio = 999.9
+            }).ToList();
+            Assert.Equal(50.0 + 4 * 0.002 / 9, double.Parse(MainWindow.CreateAnalysisResult("P1", fixWithSpike).Hgt), 4);
+
             var lowRatioFix = Enumerable.Range(0, 5).Select(i => new MainWindow.PosRecord
             {
                 Time = start.AddSeconds(i), Lat = 35.68, Lon = 139.76, Hgt = i < 3 ? 50.0 : 52.0, Q = i < 3 ? 1 : 2, Ratio = 2.0

@@ -43,6 +43,14 @@ namespace BaselineSolver.Tests
             var report = AdjustmentPreparationService.PrepareForAdjustment(graph, 1);
             Assert.True(report.IsReadyForAdjustment, string.Join("; ", report.Warnings));
             Assert.Equal(4, report.FinalBaselineCount); // the spanning tree and one redundant baseline
+
+            // The same network numbered from 1001, as in a network of over a thousand points.
+            var renumbered = FourPointGraph(1);
+            renumbered.Points.ForEach(p => p.Id += 1000);
+            renumbered.Baselines.ForEach(b => { b.FromPointId += 1000; b.ToPointId += 1000; });
+            var renumberedReport = AdjustmentPreparationService.PrepareForAdjustment(renumbered, 1001);
+            Assert.True(renumberedReport.IsReadyForAdjustment, string.Join("; ", renumberedReport.Warnings));
+            Assert.Equal(4, renumberedReport.FinalBaselineCount);
         }
 
         [Fact]
@@ -66,6 +74,9 @@ namespace BaselineSolver.Tests
             Assert.Equal(3, result.DegreesOfFreedom);
             Assert.Equal(Math.Sqrt(3 * (e / 3) * (e / 3) / 3), result.SigmaUnit, 6);
             Assert.True(result.Converged);
+
+            // With no fixed point the coordinates are undetermined: an error, not NaN coordinates.
+            Assert.ThrowsAny<Exception>(() => LeastSquaresAdjustment.Compute(graph, AdjustmentConstraints.FromNetworkGraph(graph, 99)));
         }
 
         [Fact]
