@@ -233,7 +233,7 @@ namespace BaselineSolver.Services
                 FairCount = results.Count(r => r.QualityLevel == QualityLevel.Fair),
                 PoorCount = results.Count(r => r.QualityLevel == QualityLevel.Poor),
                 AbnormalCount = results.Count(r => r.IsAbnormal),
-                AverageFix率 = results.Average(r => r.FixRate),
+                AverageFixRate = results.Average(r => r.FixRate),
                 AverageResidual = results.Average(r => r.ResidualNorm)
             };
         }
@@ -250,7 +250,7 @@ namespace BaselineSolver.Services
         public int FairCount { get; set; }
         public int PoorCount { get; set; }
         public int AbnormalCount { get; set; }
-        public double AverageFix率 { get; set; }
+        public double AverageFixRate { get; set; }
         public double AverageResidual { get; set; }
 
         /// <summary>
