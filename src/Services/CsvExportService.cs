@@ -70,11 +70,6 @@ namespace BaselineSolver.Services
                 // goes into the point-name column.
                 foreach (var result in session.Results.OrderBy(r => r.FileName))
                 {
-                    // POSファイルからFix率の情報を取得
-                    var posFilePath = session.PosFilePaths.ContainsKey(result.FileName)
-                        ? session.PosFilePaths[result.FileName]
-                        : "";
-
                     sb.AppendLine($"{session.SessionNo},{EscapeCsv(result.FileName)}," +
                                  $"{EscapeCsv(result.Lat)},{EscapeCsv(result.Lon)},{EscapeCsv(result.Hgt)}," +
                                  $"{result.Status},{EscapeCsv($"Fix率:{result.FixRate}%")}");

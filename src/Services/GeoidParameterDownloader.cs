@@ -205,8 +205,7 @@ namespace BaselineSolver.Services
                 // ファイルに保存
                 await File.WriteAllBytesAsync(targetPath, content);
 
-                long fileSize = content.Length;
-                progress?.Report($"{Path.GetFileName(targetPath)} ダウンロード完了 ({fileSize:N0} bytes)");
+                progress?.Report($"{Path.GetFileName(targetPath)} ダウンロード完了 ({content.Length:N0} bytes)");
                 return true;
             }
             catch (Exception ex)

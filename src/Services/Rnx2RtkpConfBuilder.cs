@@ -30,10 +30,9 @@ namespace BaselineSolver.Services
             sb.AppendLine();
 
             // ----- 測位衛星システム -----
-            var navsys = (int)s.NavSys;
             // The enum is written as its integer value, so a flags combination gives the sum of
             // its members.
-            sb.AppendLine($"pos1-navsys      ={navsys}");
+            sb.AppendLine($"pos1-navsys      ={(int)s.NavSys}");
             sb.AppendLine();
 
             // ----- アンビギュイティ解法 -----
