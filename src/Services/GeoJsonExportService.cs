@@ -526,7 +526,7 @@ namespace BaselineSolver.Services
 
         L.control.layers(baseMaps).addTo(map);
 
-        // ★★★ 修正：相対パスでGeoJSONを読み込み ★★★
+        // 相対パスでGeoJSONを読み込み
         fetch('{geoJsonFileName}')
             .then(response => {{
                 if (!response.ok) {{
@@ -600,7 +600,7 @@ namespace BaselineSolver.Services
             var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             var baseFileName = $"{projectName}_{timestamp}";
 
-            // ★★★ ファイルパスを先に定義（重要！）★★★
+            // 出力ファイルパス
             var geoJsonPath = Path.Combine(outputDirectory, $"{baseFileName}.geojson");
             // The HTML file must sit in the same directory as the GeoJSON, because the page
             // fetches the GeoJSON by file name alone.
@@ -609,7 +609,6 @@ namespace BaselineSolver.Services
             // GeoJSON生成
             var geoJson = GenerateGeoJson(averageResult, projectName);
 
-            // ★★★ 方法A：外部ファイルから読み込み（推奨） ★★★
             geoJson = geoJson.Replace("</script>", "<\\/script>");
             // "<\/script>" is still valid JSON, since "\/" is a legal escape. Parsing the file
             // gives the same text back.

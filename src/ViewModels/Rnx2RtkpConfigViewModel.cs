@@ -30,7 +30,7 @@ namespace BaselineSolver.ViewModels
                 OnPropertyChanged(nameof(Settings));
                 // Replacing the whole object raises no per-field notifications, so the summary has
                 // to be rebuilt here to match the new object.
-                UpdateSummary(); // ← ★これが重要
+                UpdateSummary();
             }
         }
         private string _txtRnxSummary;
