@@ -3,7 +3,7 @@ using System;
 namespace BaselineSolver.Services
 {
 /// <summary>
-/// 座標変換サービスクラス（.NET 8対応版）
+/// 座標変換サービスクラス
 /// </summary>
 public static class CoordinateConverter
 {
